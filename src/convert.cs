@@ -1,0 +1,397 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;      
+using System.IO;
+namespace GedcomCodepageFixer
+{
+    static class convert
+    {
+         
+
+        /// <summary>
+        /// These fields are static and never reset, so a second conversion in the same process
+        /// reuses the values found in the first file's header and keeps appending to the same
+        /// status text.
+        /// </summary>
+        static string retval = "";
+        static string dial = "";
+        static string dest = ""; 
+        static string encode = "";
+        private static void prescan(string fn)
+        {
+            StreamReader SR = new StreamReader(fn);
+            // Scanning stops at the first DEST line or the first CHAR line, whichever comes first,
+            // so a DEST line that follows CHAR is never seen.
+            while (dest == "" && (!SR.EndOfStream) && (encode == ""))
+            {
+                string l = SR.ReadLine();
+                // The split makes at most 3 parts, so the third part keeps the rest of the line,
+                // spaces included.
+                string[] tok = l.Split(new char[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                // Reading tok[1] requires every line to have at least two tokens; a blank or
+                // one-word line throws here.
+                string k = tok[1];
+                if (tok.Length == 3)
+                {
+                    if (tok[1]=="DEST")
+                    {
+                        dial = tok[2];
+                        dest = dial;
+                    }
+                    else if (String.IsNullOrEmpty(dial) && tok[1]=="SOUR")
+                    {
+                        dial = tok[2];
+                    }
+                    else if (String.IsNullOrEmpty(encode) && tok[1] == "CHAR" )
+                    {
+                        encode = tok[2];
+                    }   
+                }
+
+            }
+            // Without a DEST line, the SOUR value is used as the destination name.
+            if (dest == "")
+            {
+                dest = dial;
+            }
+            SR.Close();
+        } // Prescan
+        private static void resetchar(string fn)
+        {
+            // delete old temp file first, if any
+            
+            if (System.IO.File.Exists(fn + "temp")) System.IO.File.Delete(fn + "temp");
+
+            // The input is copied to a temp file and the original deleted, so the rewrite below
+            // reads from the copy and writes under the original name.
+            System.IO.File.Copy(fn, fn + "temp");
+            System.IO.File.Delete(fn);
+            
+
+            // The temp file was just written by Conv as UTF-8, so it is read back as UTF-8.
+            StreamReader sr = new StreamReader(fn + "temp", Encoding.UTF8);
+            StreamWriter sw = new StreamWriter(fn, false, Encoding.UTF8);
+
+            string s = sr.ReadLine();
+            sw.WriteLine(s);
+            // The new CHAR line goes right after the first line, which is assumed to be the header
+            // record (level 0 HEAD).
+            sw.WriteLine("1 CHAR UTF8");
+            s = sr.ReadLine();
+            // The loop stops when the reader is at end of stream, so the last line read is written
+            // after the loop; every existing "1 CHAR" line is dropped except one that happens to
+            // be that last line.
+            while (!(sr.EndOfStream))
+            {
+                if (!(s.Trim().StartsWith("1 CHAR"))) sw.WriteLine(s);
+                s = sr.ReadLine();
+            }
+            sw.WriteLine(s);
+            sw.Flush();
+            sw.Close();
+            sr.Close();
+
+            // remove temp file
+            if (System.IO.File.Exists(fn + "temp")) System.IO.File.Delete(fn + "temp");
+            
+        } // Resetchar
+
+        internal static string Conv(string filenamein, string filenameout)
+        {
+            prescan(filenamein);
+            
+            // A DEST (or SOUR) containing "haza" overrides the declared CHAR, and the file is read
+            // as codepage 858.
+            if (dest.ToLower().Contains("haza")) encode = "HAZA";
+
+            if (encode.ToUpper() == "ANSEL")
+            {
+                ConvAnsel(filenamein, filenameout);
+                // The ANSEL path writes its own output and never calls resetchar, so the CHAR line
+                // in its output is left unchanged.
+                return retval;
+            }
+           
+            StreamWriter SW = new StreamWriter(filenameout, false, Encoding.UTF8);
+            System.IO.StreamReader sr;
+            switch (encode.ToUpper())
+            {
+                case "HAZA":
+                case "IBMPC":
+                    sr = new StreamReader(filenamein, Encoding.GetEncoding(858));
+                    break;
+                case "ASCII":
+                    sr = new StreamReader(filenamein, Encoding.ASCII);
+                    break;
+                case "ANSI":
+                    // A file declared ANSI is read as UTF-8.
+                    sr = new StreamReader(filenamein, Encoding.UTF8);
+                    break;
+                default:
+                    // For an unknown or missing CHAR, the reader detects a byte-order mark and
+                    // falls back to UTF-8 when there is none.
+                    sr = new StreamReader(filenamein, true);
+                    break;
+            }
+
+            // WriteLine adds one line break after the last line of the input.
+            SW.WriteLine(sr.ReadToEnd());
+            SW.Flush();
+            SW.Close();
+            sr.Close();
+            sr.Dispose();
+            SW.Dispose();
+
+            // The success message is appended without any check; if resetchar throws, the
+            // exception reaches the caller.
+            resetchar(filenameout);
+            return retval + "\nDe conversie is geslaagd";
+        }
+        public static void ConvAnsel(string filenamein, string filenameout)
+        {
+            try
+            {
+                byte by, by1;
+                // Latin-1 (codepage 28591) maps every byte 0-255 to the char of the same value, so
+                // casting each Read() back to byte recovers the raw ANSEL byte unchanged.
+                StreamReader SR = new StreamReader(filenamein, Encoding.GetEncoding(28591));
+                // The whole output is built in memory and written once at the end, so an exception
+                // thrown partway leaves nothing written from this buffer.
+                StringBuilder sb = new StringBuilder(36000);
+                StreamWriter SW = new StreamWriter(filenameout, false, Encoding.UTF8);
+                while (!(SR.EndOfStream))
+                {
+                    by = (byte)SR.Read();
+                    // Bytes up to 127, and byte 148, are copied through as they are; every other
+                    // byte is treated as the first of a two-byte combining-mark pair.
+                    if (by <= 127 || by == 148)
+                    {
+                        sb.Append((char)by);
+                        
+                    }
+                    else
+                    {
+                        // ANSEL puts the diacritic before its base letter, so the next byte is the
+                        // letter it modifies, for example 0xE2 followed by 'e' gives 'é'.
+                        by1 = (byte)SR.Read();
+                        // A line break right after a diacritic byte means there is no base letter:
+                        // the break is kept, the diacritic is dropped, and the stream offset is
+                        // reported.
+                        if (by1 == 10 || by1 == 13)
+                        {
+                            sb.Append((char)by1);
+                            retval += "\nBij codepage conversie illegaal teken aangetroffen op offset " + SR.BaseStream.Position + "ten opzichte van het begin van het bestand";
+                            
+                        }                      
+                        else if (by > 0xe0)
+                        {
+                            if (by == 0xe1)
+                            {
+                                char c = (char)by1;
+                                // A base letter not listed in the switch is dropped together with
+                                // its diacritic.
+                                switch (c)
+                                {
+                                    case 'a':
+                                        sb.Append('à');
+                                        break;
+                                    case 'e':
+                                        sb.Append('è');
+                                        break;
+                                    case 'i':
+                                        sb.Append('ì');
+                                        break;
+                                    case 'o':
+                                        sb.Append('ò');
+                                        break;
+                                    case 'u':
+                                        sb.Append('ù');
+                                        break;
+                                    case 'A':
+                                        sb.Append('À');
+                                        break;
+                                    case 'E':
+                                        sb.Append('È');
+                                        break;
+                                    case 'I':
+                                        sb.Append('Ì');
+                                        break;
+                                    case 'O':
+                                        sb.Append('Ò');
+                                        break;
+                                    case 'U':
+                                        sb.Append('Ù');
+                                        break;
+                                }
+                            }
+                            else if (by == 0xe2)
+                            {
+                                char c = (char)by1;
+                                switch (c)
+                                {
+                                    case 'a':
+                                        sb.Append('á');
+                                        break;
+                                    case 'e':
+                                        sb.Append('é');
+                                        break;
+                                    case 'i':
+                                        sb.Append('í');
+                                        break;
+                                    case 'o':
+                                        sb.Append('ó');
+                                        break;
+                                    case 'u':
+                                        sb.Append('ú');
+                                        break;
+                                    case 'A':
+                                        sb.Append('Á');
+                                        break;
+                                    case 'E':
+                                        sb.Append('É');
+                                        break;
+                                    case 'I':
+                                        sb.Append('Í');
+                                        break;
+                                    case 'O':
+                                        sb.Append('Ó');
+                                        break;
+                                    case 'U':
+                                        sb.Append('Ú');
+                                        break;
+                                }
+                            }
+                            else if (by == 0xe3)
+                            {
+                                char c = (char)by1;
+                                switch (c)
+                                {
+                                    case 'a':
+                                        sb.Append('â');
+                                        break;
+                                    case 'e':
+                                        sb.Append('ê');
+                                        break;
+                                    case 'i':
+                                        sb.Append('î');
+                                        break;
+                                    case 'o':
+                                        sb.Append('ô');
+                                        break;
+                                    case 'u':
+                                        sb.Append('û');
+                                        break;
+                                    case 'A':
+                                        sb.Append('Â');
+                                        break;
+                                    case 'E':
+                                        sb.Append('Ê');
+                                        break;
+                                    case 'I':
+                                        sb.Append('Î');
+                                        break;
+                                    case 'O':
+                                        sb.Append('Ô');
+                                        break;
+                                    case 'U':
+                                        sb.Append('Û');
+                                        break;
+                                }
+                            }
+                            else if (by == 0xe4)
+                            {
+                                char c = (char)by1;
+                                switch (c)
+                                {
+                                    case 'a':
+                                        sb.Append('ã');
+                                        break;
+                                    case 'n':
+                                        sb.Append('ñ');
+                                        break;
+                                    case 'o':
+                                        sb.Append('õ');
+                                        break;
+                                    case 'A':
+                                        sb.Append('Ã');
+                                        break;
+                                    case 'N':
+                                        sb.Append('Ñ');
+                                        break;
+                                    case 'O':
+                                        sb.Append('Õ');
+                                        break;
+                                }
+                            }
+                            else if (by == 0xe8)
+                            {
+                                char c = (char)by1;
+                                switch (c)
+                                {
+                                    case 'a':
+                                        sb.Append('ä');
+                                        break;
+                                    case 'e':
+                                        sb.Append('ë');
+                                        break;
+                                    case 'i':
+                                        sb.Append('ï');
+                                        break;
+                                    case 'o':
+                                        sb.Append('ö');
+                                        break;
+                                    case 'u':
+                                        sb.Append('ü');
+                                        break;
+                                    case 'A':
+                                        sb.Append('Ä');
+                                        break;
+                                    case 'E':
+                                        sb.Append('Ë');
+                                        break;
+                                    case 'I':
+                                        sb.Append('Ï');
+                                        break;
+                                    case 'O':
+                                        sb.Append('Ö');
+                                        break;
+                                    case 'U':
+                                        sb.Append('Ü');
+                                        break;
+                                }
+                            }
+                            else if (by == 0xf0)
+                            {
+                                char c = (char)by1;
+                                switch (c)
+                                {
+                                    case 'C':
+                                        sb.Append("Ç");
+                                        break;
+                                    case 'c':
+                                        sb.Append("ç");
+                                        break;
+                                }
+                            }
+
+                        }
+                    }
+                }
+                SW.Write(sb.ToString());
+                SW.Flush();
+                SW.Close();
+                SR.Close();
+                SR.Dispose();
+                SW.Dispose();
+                retval += "\nDe conversie is geslaagd";
+            }
+          catch (Exception)
+            {
+               // The error is reported only through the status text; Conv still returns normally
+               // in this case.
+               retval += "\nEr is een onvoorziene fout opgetreden tijdens de conversie";  
+            }
+        }
+    }
+}
