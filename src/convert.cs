@@ -10,9 +10,8 @@ namespace GedcomCodepageFixer
          
 
         /// <summary>
-        /// These fields are static and never reset, so a second conversion in the same process
-        /// reuses the values found in the first file's header and keeps appending to the same
-        /// status text.
+        /// These fields are static; Conv resets them at its start, so each conversion begins
+        /// with an empty header scan and status text.
         /// </summary>
         static string retval = "";
         static string dial = "";
@@ -21,17 +20,13 @@ namespace GedcomCodepageFixer
         private static void prescan(string fn)
         {
             StreamReader SR = new StreamReader(fn);
-            // Scanning stops at the first DEST line or the first CHAR line, whichever comes first,
-            // so a DEST line that follows CHAR is never seen.
-            while (dest == "" && (!SR.EndOfStream) && (encode == ""))
+            // Scanning goes on until both DEST and CHAR are found, or the file ends.
+            while ((dest == "" || encode == "") && (!SR.EndOfStream))
             {
                 string l = SR.ReadLine();
                 // The split makes at most 3 parts, so the third part keeps the rest of the line,
                 // spaces included.
                 string[] tok = l.Split(new char[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
-                // Reading tok[1] requires every line to have at least two tokens; a blank or
-                // one-word line throws here.
-                string k = tok[1];
                 if (tok.Length == 3)
                 {
                     if (tok[1]=="DEST")
@@ -99,6 +94,10 @@ namespace GedcomCodepageFixer
 
         internal static string Conv(string filenamein, string filenameout)
         {
+            retval = "";
+            dial = "";
+            dest = "";
+            encode = "";
             prescan(filenamein);
             
             // A DEST (or SOUR) containing "haza" overrides the declared CHAR, and the file is read
@@ -107,9 +106,8 @@ namespace GedcomCodepageFixer
 
             if (encode.ToUpper() == "ANSEL")
             {
+                // ConvAnsel writes its own output and resets its CHAR line.
                 ConvAnsel(filenamein, filenameout);
-                // The ANSEL path writes its own output and never calls resetchar, so the CHAR line
-                // in its output is left unchanged.
                 return retval;
             }
            
@@ -125,8 +123,8 @@ namespace GedcomCodepageFixer
                     sr = new StreamReader(filenamein, Encoding.ASCII);
                     break;
                 case "ANSI":
-                    // A file declared ANSI is read as UTF-8.
-                    sr = new StreamReader(filenamein, Encoding.UTF8);
+                    // A file declared ANSI is read as Windows-1252.
+                    sr = new StreamReader(filenamein, Encoding.GetEncoding(1252));
                     break;
                 default:
                     // For an unknown or missing CHAR, the reader detects a byte-order mark and
@@ -160,9 +158,12 @@ namespace GedcomCodepageFixer
                 // thrown partway leaves nothing written from this buffer.
                 StringBuilder sb = new StringBuilder(36000);
                 StreamWriter SW = new StreamWriter(filenameout, false, Encoding.UTF8);
+                // Number of bytes read so far; one char per byte in Latin-1.
+                long offset = 0;
                 while (!(SR.EndOfStream))
                 {
                     by = (byte)SR.Read();
+                    offset++;
                     // Bytes up to 127, and byte 148, are copied through as they are; every other
                     // byte is treated as the first of a two-byte combining-mark pair.
                     if (by <= 127 || by == 148)
@@ -175,13 +176,14 @@ namespace GedcomCodepageFixer
                         // ANSEL puts the diacritic before its base letter, so the next byte is the
                         // letter it modifies, for example 0xE2 followed by 'e' gives 'é'.
                         by1 = (byte)SR.Read();
+                        offset++;
                         // A line break right after a diacritic byte means there is no base letter:
-                        // the break is kept, the diacritic is dropped, and the stream offset is
-                        // reported.
+                        // the break is kept, the diacritic is dropped, and the diacritic's byte
+                        // offset is reported.
                         if (by1 == 10 || by1 == 13)
                         {
                             sb.Append((char)by1);
-                            retval += "\nBij codepage conversie illegaal teken aangetroffen op offset " + SR.BaseStream.Position + "ten opzichte van het begin van het bestand";
+                            retval += "\nBij codepage conversie illegaal teken aangetroffen op offset " + (offset - 2) + " ten opzichte van het begin van het bestand";
                             
                         }                      
                         else if (by > 0xe0)
@@ -384,6 +386,7 @@ namespace GedcomCodepageFixer
                 SR.Close();
                 SR.Dispose();
                 SW.Dispose();
+                resetchar(filenameout);
                 retval += "\nDe conversie is geslaagd";
             }
           catch (Exception)
