@@ -160,16 +160,25 @@ namespace GedcomCodepageFixer
                 StreamWriter SW = new StreamWriter(filenameout, false, Encoding.UTF8);
                 // Number of bytes read so far; one char per byte in Latin-1.
                 long offset = 0;
+                // ANSEL 0xA1-0xCF are letters and signs of one byte each; '\uFFFD' marks an unused byte.
+                const string spacing = "ŁØĐÞÆŒʹ·♭®±ƠƯʼ\uFFFDʻłøđþæœʺı£ð\uFFFDơư□■°ℓ℗©♯¿¡ß€\uFFFD\uFFFD\uFFFD\uFFFD\uFFFD\uFFFDß";
+                // The Unicode combining marks of the ANSEL diacritics 0xE0-0xFF.
+                const string marks = "\u0309\u0300\u0301\u0302\u0303\u0304\u0306\u0307\u0308\u030C\u030A\uFE20\uFE21\u0315\u030B\u0310\u0327\u0328\u0323\u0324\u0325\u0333\u0332\u0326\u031C\u032E\uFE22\uFE23\uFFFD\uFFFD\u0313\uFFFD";
                 while (!(SR.EndOfStream))
                 {
                     by = (byte)SR.Read();
                     offset++;
-                    // Bytes up to 127, and byte 148, are copied through as they are; every other
-                    // byte is treated as the first of a two-byte combining-mark pair.
+                    // Bytes up to 127, and byte 148, are copied through as they are; 0xA1-0xCF are
+                    // looked up in spacing; every other byte is treated as the first of a two-byte
+                    // combining-mark pair.
                     if (by <= 127 || by == 148)
                     {
                         sb.Append((char)by);
                         
+                    }
+                    else if (by >= 0xa1 && by <= 0xcf)
+                    {
+                        sb.Append(spacing[by - 0xa1]);
                     }
                     else
                     {
@@ -177,6 +186,7 @@ namespace GedcomCodepageFixer
                         // letter it modifies, for example 0xE2 followed by 'e' gives 'é'.
                         by1 = (byte)SR.Read();
                         offset++;
+                        int length = sb.Length;
                         // A line break right after a diacritic byte means there is no base letter:
                         // the break is kept, the diacritic is dropped, and the diacritic's byte
                         // offset is reported.
@@ -191,8 +201,6 @@ namespace GedcomCodepageFixer
                             if (by == 0xe1)
                             {
                                 char c = (char)by1;
-                                // A base letter not listed in the switch is dropped together with
-                                // its diacritic.
                                 switch (c)
                                 {
                                     case 'a':
@@ -377,6 +385,11 @@ namespace GedcomCodepageFixer
                                 }
                             }
 
+                        }
+                        // A pair not listed above is composed from its letter and Unicode combining mark.
+                        if (sb.Length == length && by >= 0xe0)
+                        {
+                            sb.Append((((char)by1).ToString() + marks[by - 0xe0]).Normalize());
                         }
                     }
                 }

@@ -39,8 +39,10 @@ namespace GedcomCodepageFixer.Tests
         public void AnselComposesAccentsAndSetsCharUtf8()
         {
             string status;
-            string result = Run(Bytes("0 HEAD\n1 SOUR PAF\n1 DEST ANSTFILE\n1 CHAR ANSEL\n0 @I1@ INDI\n1 NAME Ren", 0xE2, "e /M", 0xE8, "uller/ Fran", 0xF0, "cois\n0 TRLR\n"), out status);
+            string result = Run(Bytes("0 HEAD\n1 SOUR PAF\n1 DEST ANSTFILE\n1 CHAR ANSEL\n0 @I1@ INDI\n1 NAME Ren", 0xE2, "e /M", 0xE8, "uller/ Fran", 0xF0, "cois\n1 NOTE ", 0xA5, "sa Stra", 0xCF, "e ", 0xE9, "Capek ", 0xE2, "y\n0 TRLR\n"), out status);
             Assert.Contains("1 NAME René /Müller/ François", result);
+            // One-byte letters, and pairs that are not listed in ConvAnsel, keep their letter.
+            Assert.Contains("1 NOTE Æsa Straße Čapek ý\n", result);
             AssertUtf8Header(result);
             Assert.Contains("De conversie is geslaagd", status);
         }
