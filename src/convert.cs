@@ -200,8 +200,7 @@ namespace GedcomCodepageFixer
                         {
                             if (by == 0xe1)
                             {
-                                char c = (char)by1;
-                                switch (c)
+                                switch ((char)by1)
                                 {
                                     case 'a':
                                         sb.Append('à');
@@ -237,8 +236,7 @@ namespace GedcomCodepageFixer
                             }
                             else if (by == 0xe2)
                             {
-                                char c = (char)by1;
-                                switch (c)
+                                switch ((char)by1)
                                 {
                                     case 'a':
                                         sb.Append('á');
@@ -274,8 +272,7 @@ namespace GedcomCodepageFixer
                             }
                             else if (by == 0xe3)
                             {
-                                char c = (char)by1;
-                                switch (c)
+                                switch ((char)by1)
                                 {
                                     case 'a':
                                         sb.Append('â');
@@ -311,8 +308,7 @@ namespace GedcomCodepageFixer
                             }
                             else if (by == 0xe4)
                             {
-                                char c = (char)by1;
-                                switch (c)
+                                switch ((char)by1)
                                 {
                                     case 'a':
                                         sb.Append('ã');
@@ -336,8 +332,7 @@ namespace GedcomCodepageFixer
                             }
                             else if (by == 0xe8)
                             {
-                                char c = (char)by1;
-                                switch (c)
+                                switch ((char)by1)
                                 {
                                     case 'a':
                                         sb.Append('ä');
@@ -373,8 +368,7 @@ namespace GedcomCodepageFixer
                             }
                             else if (by == 0xf0)
                             {
-                                char c = (char)by1;
-                                switch (c)
+                                switch ((char)by1)
                                 {
                                     case 'C':
                                         sb.Append("Ç");
