@@ -380,8 +380,9 @@ namespace GedcomCodepageFixer
                             }
 
                         }
-                        // A pair not listed above is composed from its letter and Unicode combining mark.
-                        if (sb.Length == length && by >= 0xe0)
+                        // A pair not listed above is composed from its letter and Unicode combining mark;
+                        // a diacritic at the end of the file, where Read() gave -1, has no letter.
+                        if (sb.Length == length && by >= 0xe0 && by1 <= 127)
                         {
                             sb.Append((((char)by1).ToString() + marks[by - 0xe0]).Normalize());
                         }

@@ -58,6 +58,14 @@ namespace GedcomCodepageFixer.Tests
             Assert.Contains("1 NAME Ab\ncd\n", result);
         }
 
+        [Fact]
+        public void AnselAccentAtEndOfFileAddsNoLetter()
+        {
+            string status;
+            string result = Run(Bytes("0 HEAD\n1 CHAR ANSEL\n0 TRLR\n", 0xE2), out status);
+            Assert.EndsWith("\n0 TRLR\n", result);
+        }
+
         [Theory]
         [InlineData("1 SOUR PAF\n1 CHAR IBMPC\n")]
         [InlineData("1 SOUR PAF\n1 DEST Haza-Data\n1 CHAR ANSI\n")]
